@@ -1,0 +1,16 @@
+using RenrerenCosmos;
+using RenrerenCosmos.Fields;
+using RenrerenCosmos.Forge;
+using RenrerenCosmos.Procedural;
+using DalraLia.Procedural;
+
+namespace DalraLia
+{
+	/// <summary>
+	/// Hook a shop stall implements to prepare its icons.
+	/// </summary>
+	public interface IBoothPrepare
+	{
+		void Prepare();
+	}
+}
