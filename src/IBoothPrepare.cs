@@ -1,6 +1,4 @@
 using RenrerenCosmos;
-using RenrerenCosmos.Fields;
-using RenrerenCosmos.Forge;
 using RenrerenCosmos.Procedural;
 using DalraLia.Procedural;
 
