@@ -137,7 +137,7 @@ public class ZNet : MonoBehaviour
         {
             if (socket.Client.Poll(0, SelectMode.SelectRead) && socket.Available == 0) throw new IOException("closed");
             var buffer = new byte[socket.Available];
-            if (buffer.Length > 0) socket.GetStream().Read(buffer, 0, buffer.Length);
+            socket.GetStream().ReadExactly(buffer);
             peer.m_received.AddRange(buffer);
         }
         catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)

@@ -1,0 +1,102 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DalraLia;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Two dedicated servers run by the start as processes: one with the plug-in, one without it.</summary>
+    public sealed class Servers : IDisposable
+    {
+        public readonly int WithPlugin = World.FreePort(), WithoutPlugin = World.FreePort();
+        readonly Process[] _servers;
+
+        public Servers()
+        {
+            _servers = new[] { World.Start("--server --port " + WithPlugin, Folder("server")), World.Start("--server --no-plugin --port " + WithoutPlugin, Folder("bare")) };
+            foreach (var server in _servers)
+            {
+                while (!(server.StandardOutput.ReadLine() ?? "Dedicated server listening").StartsWith("Dedicated server listening")) { }
+                _ = server.StandardOutput.ReadToEndAsync();
+            }
+        }
+
+        public static string Folder(string name) => Path.Combine(World.Folder, name);
+
+        public void Dispose()
+        {
+            foreach (var server in _servers) { server.StandardInput.Close(); if (!server.WaitForExit(5000)) server.Kill(); }
+        }
+    }
+
+    [Collection("Engine")]
+    public class HandshakeTests : IClassFixture<Servers>
+    {
+        const string Wait = "wait 7\npieces";
+        readonly Servers _servers;
+
+        public HandshakeTests(Servers servers) { _servers = servers; }
+
+        [Fact]
+        public void A_client_gets_all_pieces_from_a_server_with_the_plugin_and_none_from_one_without_it()
+        {
+            Assert.Equal(36, World.Count(World.Client(_servers.WithPlugin, Wait, Servers.Folder("client"))));
+            var bare = World.Client(_servers.WithoutPlugin, Wait, Servers.Folder("client"));
+            Assert.Equal(0, World.Count(bare));
+            Assert.Contains("Curtains: pieces hidden - the server has not confirmed it runs DalraLia (a server without it deletes placed pieces).", bare);
+        }
+
+        [Fact]
+        public void AllowOnRemoteServers_turns_all_pieces_on_without_the_server()
+        {
+            var folder = Servers.Folder("forced");
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "com.telnotia.curtains.cfg"), "[Safety]\nAllowOnRemoteServers = true\n");
+            Assert.Equal(36, World.Count(World.Client(_servers.WithoutPlugin, Wait, folder)));
+        }
+
+        [Fact]
+        public void A_server_that_answers_only_the_ping_gives_the_15_first_release_pieces()
+        {
+            int port = World.FreePort();
+            World.NewSession(true, port);
+            try
+            {
+                Engine.Run(1.1f);
+                var handlers = (IDictionary)typeof(ZRoutedRpc).GetField("m_functions", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ZRoutedRpc.instance);
+                handlers.Remove("DalraLia_Hello".GetStableHashCode());
+                var output = World.Client(port, Wait, Servers.Folder("client"));
+                Assert.Equal(15, World.Count(output));
+                Assert.Contains("Curtains: 15 of 36 pieces enabled - the server runs an older DalraLia", output);
+                Assert.All(output.Split('\n').Where(l => l.StartsWith("renreren_")), l => Assert.Matches("_(black_satin|white_satin|white_sheer|black_over_sheer|voile)_", l));
+            }
+            finally { World.NewSession(true); Engine.Run(1.1f); }
+        }
+
+        [Fact]
+        public void Leaving_a_session_clears_the_servers_answer()
+        {
+            World.NewSession(false, _servers.WithPlugin);
+            try
+            {
+                var clock = Stopwatch.StartNew();
+                while (!ServerHandshake.ServerHasMod && clock.Elapsed < TimeSpan.FromSeconds(30)) { Engine.RunFrame(); Thread.Sleep(33); }
+                Engine.Run(1.1f);
+                Assert.True(ServerHandshake.Allows("renreren_curtain_red_satin_2x2", false));
+                Assert.All(World.Player.GetBuildPieces(), p => Assert.True(p.m_enabled));
+
+                UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
+                Engine.Run(1.1f);
+                Assert.False(ServerHandshake.ServerHasMod);
+                Assert.False(ServerHandshake.Allows("renreren_curtain_black_satin_2x2", true));
+                Assert.Empty(World.Player.GetBuildPieces());
+            }
+            finally { World.NewSession(true); Engine.Run(1.1f); }
+        }
+    }
+}
