@@ -11,84 +11,34 @@ namespace UnityEngine
         private Vector3[] _vertices = new Vector3[0];
         private Vector3[] _normals = new Vector3[0];
         private Vector2[] _uv = new Vector2[0];
-        private int[][] _submeshes = { new int[0] };
-        private Bounds _bounds;
+        private int[] _triangles = new int[0];
 
         public int vertexCount => _vertices.Length;
-        public Bounds bounds { get => _bounds; set => _bounds = value; }
+        public Bounds bounds { get; set; }
 
-        /// <summary>A new vertex count resizes the other vertex channels; it may not drop vertices the triangles still use.</summary>
+        /// <summary>A new vertex count resizes the other vertex channels.</summary>
         public Vector3[] vertices
         {
             get => (Vector3[])_vertices.Clone();
             set
             {
-                if (value == null) throw new ArgumentNullException(nameof(value));
-                if (value.Length != _vertices.Length)
-                {
-                    int used = _submeshes.SelectMany(t => t).DefaultIfEmpty(-1).Max();
-                    if (used >= value.Length) throw new ArgumentException($"Mesh.vertices is too small: the triangles use vertex {used}, but only {value.Length} were given.");
-                    if (_normals.Length > 0) _normals = Resized(_normals, value.Length);
-                    if (_uv.Length > 0) _uv = Resized(_uv, value.Length);
-                }
+                if (_normals.Length > 0) _normals = Resized(_normals, value.Length);
+                if (_uv.Length > 0) _uv = Resized(_uv, value.Length);
                 _vertices = (Vector3[])value.Clone();
             }
         }
 
-        /// <summary>Empty, or one per vertex.</summary>
-        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = PerVertex(value, nameof(normals)); }
-        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = PerVertex(value, nameof(uv)); }
-
-        public int subMeshCount
-        {
-            get => _submeshes.Length;
-            set
-            {
-                if (value < 1) throw new ArgumentOutOfRangeException(nameof(value));
-                int[][] s = new int[value][];
-                for (int i = 0; i < value; i++) s[i] = i < _submeshes.Length ? _submeshes[i] : new int[0];
-                _submeshes = s;
-            }
-        }
-
-        /// <summary>All submeshes' triangles in order; setting it makes submesh 0 of them.</summary>
-        public int[] triangles { get => _submeshes.SelectMany(t => t).ToArray(); set => SetTriangles(value, 0); }
+        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
+        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value.Clone(); }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs)
-        {
-            if (channel != 0) throw new NotSupportedException("The stand-in keeps UV channel 0 only.");
-            uv = uvs.ToArray();
-        }
 
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-
-        /// <summary>Indices must come in threes and name existing vertices; the bounds are recalculated unless told not to.</summary>
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
+        /// <summary>The stand-in keeps one submesh; the bounds are recalculated, as the engine does by default.</summary>
+        public void SetTriangles(List<int> triangles, int submesh)
         {
-            if (triangles == null) throw new ArgumentNullException(nameof(triangles));
-            if (submesh < 0 || submesh >= _submeshes.Length) throw new ArgumentOutOfRangeException(nameof(submesh), $"Submesh {submesh} of {_submeshes.Length}.");
-            if (triangles.Length % 3 != 0) throw new ArgumentException($"Triangle indices come in threes; {triangles.Length} were given.");
-            foreach (int i in triangles)
-                if (i < 0 || i >= _vertices.Length) throw new ArgumentException($"Triangle index {i} is out of range for {_vertices.Length} vertices.");
-            int[][] s = (int[][])_submeshes.Clone();
-            s[submesh] = (int[])triangles.Clone();
-            _submeshes = s;
-            if (calculateBounds) RecalculateBounds();
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= _submeshes.Length) throw new ArgumentOutOfRangeException(nameof(submesh));
-            return (int[])_submeshes[submesh].Clone();
-        }
-
-        public void Clear()
-        {
-            _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0];
-            _submeshes = new int[_submeshes.Length][];
-            for (int i = 0; i < _submeshes.Length; i++) _submeshes[i] = new int[0];
+            _triangles = triangles.ToArray();
+            RecalculateBounds();
         }
 
         /// <summary>
@@ -99,18 +49,17 @@ namespace UnityEngine
         public void RecalculateNormals()
         {
             var sum = new double[_vertices.Length, 3];
-            foreach (int[] tris in _submeshes)
-                for (int t = 0; t + 2 < tris.Length; t += 3)
+            for (int t = 0; t + 2 < _triangles.Length; t += 3)
+            {
+                Vector3 a = _vertices[_triangles[t]], b = _vertices[_triangles[t + 1]], c = _vertices[_triangles[t + 2]];
+                // The cross product's length is twice the area, which is the weight.
+                Vector3 face = Vector3.Cross(b - a, c - a);
+                for (int k = 0; k < 3; k++)
                 {
-                    Vector3 a = _vertices[tris[t]], b = _vertices[tris[t + 1]], c = _vertices[tris[t + 2]];
-                    // The cross product's length is twice the area, which is the weight.
-                    Vector3 face = Vector3.Cross(b - a, c - a);
-                    for (int k = 0; k < 3; k++)
-                    {
-                        int v = tris[t + k];
-                        sum[v, 0] += face.x; sum[v, 1] += face.y; sum[v, 2] += face.z;
-                    }
+                    int v = _triangles[t + k];
+                    sum[v, 0] += face.x; sum[v, 1] += face.y; sum[v, 2] += face.z;
                 }
+            }
             var n = new Vector3[_vertices.Length];
             for (int i = 0; i < n.Length; i++)
             {
@@ -123,21 +72,14 @@ namespace UnityEngine
         /// <summary>The box around every vertex, used or not; an empty mesh gets a zero box.</summary>
         public void RecalculateBounds()
         {
-            if (_vertices.Length == 0) { _bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
+            if (_vertices.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
             var b = new Bounds(_vertices[0], Vector3.zero);
             for (int i = 1; i < _vertices.Length; i++) b.Encapsulate(_vertices[i]);
-            _bounds = b;
+            bounds = b;
         }
 
         /// <summary>Only a hint to the engine about frequent updates.</summary>
         public void MarkDynamic() { }
-
-        private T[] PerVertex<T>(T[] value, string channel)
-        {
-            if (value == null || value.Length == 0) return new T[0];
-            if (value.Length != _vertices.Length) throw new ArgumentException($"Mesh.{channel} needs one entry per vertex: {value.Length} given for {_vertices.Length} vertices.");
-            return (T[])value.Clone();
-        }
 
         private static T[] Resized<T>(T[] a, int length) { var r = new T[length]; Array.Copy(a, r, Math.Min(a.Length, length)); return r; }
     }
@@ -165,28 +107,19 @@ namespace UnityEngine
         /// <summary>The one shader of that name, made on first use; null for a name the stand-in does not know.</summary>
         public static Shader Find(string name)
         {
-            if (name == null || !Known.TryGetValue(name, out string[] properties)) return null;
+            if (!Known.TryGetValue(name, out string[] properties)) return null;
             if (Found.TryGetValue(name, out Shader s) && s) return s;
             return Found[name] = new Shader(name, properties);
         }
 
-        internal bool HasProperty(string propertyName) => propertyName != null && _properties.Contains(propertyName);
+        internal bool HasProperty(string propertyName) => _properties.Contains(propertyName);
     }
 
     [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
+    public enum MaterialGlobalIlluminationFlags { None = 0 }
 
     public class Material : Object
     {
-        // The Standard shader's defaults, for properties never set on this material.
-        private static readonly Dictionary<string, float> FloatDefaults = new Dictionary<string, float>
-        {
-            ["_Cutoff"] = 0.5f, ["_Glossiness"] = 0.5f, ["_GlossMapScale"] = 1f, ["_SpecularHighlights"] = 1f, ["_GlossyReflections"] = 1f,
-            ["_BumpScale"] = 1f, ["_Parallax"] = 0.02f, ["_OcclusionStrength"] = 1f, ["_DetailNormalMapScale"] = 1f, ["_SrcBlend"] = 1f, ["_ZWrite"] = 1f,
-        };
-        private static readonly Dictionary<string, Color> ColorDefaults = new Dictionary<string, Color> { ["_Color"] = Color.white, ["_EmissionColor"] = Color.black };
-
-        private Shader _shader;
         private string[] _keywords = new string[0];
         private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
@@ -194,17 +127,12 @@ namespace UnityEngine
         private readonly Dictionary<string, Vector2> _scales = new Dictionary<string, Vector2>();
         private readonly Dictionary<string, Vector2> _offsets = new Dictionary<string, Vector2>();
 
-        public Material(Shader shader)
-        {
-            if (!shader) throw new ArgumentNullException(nameof(shader));
-            _shader = shader;
-        }
+        public Material(Shader shader) => this.shader = shader;
 
         /// <summary>A copy of everything: shader, name, keywords, every property and the GI flags.</summary>
         public Material(Material source)
         {
-            if (!source) throw new ArgumentNullException(nameof(source));
-            _shader = source._shader;
+            shader = source.shader;
             name = source.name;
             _keywords = (string[])source._keywords.Clone();
             _floats = new Dictionary<string, float>(source._floats);
@@ -215,31 +143,22 @@ namespace UnityEngine
             globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
-        public Shader shader { get => _shader; set { if (value) _shader = value; } }
+        public Shader shader { get; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.None;
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
 
-        public bool HasProperty(string name) => _shader && _shader.HasProperty(name);
+        public bool HasProperty(string name) => shader && shader.HasProperty(name);
 
-        public string[] shaderKeywords
-        {
-            get => (string[])_keywords.Clone();
-            set => _keywords = value == null ? new string[0] : value.Where(k => !string.IsNullOrEmpty(k)).Distinct().ToArray();
-        }
+        public string[] shaderKeywords => (string[])_keywords.Clone();
         public void EnableKeyword(string keyword) { if (!IsKeywordEnabled(keyword)) _keywords = _keywords.Append(keyword).ToArray(); }
-        public void DisableKeyword(string keyword) => _keywords = _keywords.Where(k => k != keyword).ToArray();
         public bool IsKeywordEnabled(string keyword) => Array.IndexOf(_keywords, keyword) >= 0;
 
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : FloatDefaults.TryGetValue(name, out f) ? f : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
+        public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : ColorDefaults.TryGetValue(name, out c) ? c : Color.black;
+        /// <summary>An unset _Color is white, any other unset colour black.</summary>
+        public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : name == "_Color" ? Color.white : Color.black;
         /// <summary>Null clears the slot.</summary>
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) && t ? t : null;
@@ -249,11 +168,11 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string name) => _offsets.TryGetValue(name, out Vector2 v) ? v : Vector2.zero;
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32, Default }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum RenderTextureReadWrite { sRGB = 2 }
 
     public class Texture : Object
     {
@@ -270,7 +189,6 @@ namespace UnityEngine
 
         internal void Allocate(int w, int h)
         {
-            if (w <= 0 || h <= 0) throw new ArgumentException($"A texture needs a positive size, not {w}x{h}.");
             width = w; height = h;
             pixels = new Color32[w * h];
         }
@@ -280,18 +198,9 @@ namespace UnityEngine
     {
         private static Texture2D s_white;
 
-        public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; }
-        /// <summary>Turned off by Apply(makeNoLongerReadable: true); the stand-in still keeps the pixels, so Blit can copy them.</summary>
-        public bool isReadable { get; private set; } = true;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            Allocate(width, height);
-            format = textureFormat;
-            mipmapCount = mipChain ? (int)Math.Floor(Math.Log(Math.Max(width, height), 2)) + 1 : 1;
-        }
+        public Texture2D(int width, int height) => Allocate(width, height);
+        /// <summary>The format and mip chain are not kept.</summary>
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Allocate(width, height);
 
         /// <summary>One shared 4x4 white texture.</summary>
         public static Texture2D whiteTexture
@@ -299,7 +208,7 @@ namespace UnityEngine
             get
             {
                 if (s_white) return s_white;
-                s_white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
+                s_white = new Texture2D(4, 4) { name = "UnityWhite" };
                 for (int i = 0; i < s_white.pixels.Length; i++) s_white.pixels[i] = new Color32(255, 255, 255, 255);
                 return s_white;
             }
@@ -307,40 +216,19 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors)
         {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
             if (colors.Length != pixels.Length) throw new ArgumentException($"SetPixels32 needs {pixels.Length} pixels for {width}x{height}; {colors.Length} were given.");
-            var p = new Color32[colors.Length];
-            for (int i = 0; i < p.Length; i++) p[i] = Stored(colors[i]);
-            pixels = p;
+            pixels = (Color32[])colors.Clone();
         }
 
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            SetPixels32(colors.Select(c => (Color32)c).ToArray());
-        }
-
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public Color[] GetPixels() => pixels.Select(c => (Color)c).ToArray();
-
-        /// <summary>Outside the texture nothing is written.</summary>
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            pixels[y * width + x] = Stored(color);
-        }
-
-        /// <summary>Coordinates outside the texture follow the wrap modes.</summary>
-        public Color GetPixel(int x, int y) => pixels[Wrap(y, height, wrapModeV) * width + Wrap(x, width, wrapModeU)];
 
         /// <summary>
         /// Copies the source rectangle (pixel units, from the bottom left) of the active render texture to (destX, destY)
         /// here; whatever falls outside either texture is skipped.
         /// </summary>
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        public void ReadPixels(Rect source, int destX, int destY)
         {
             RenderTexture rt = RenderTexture.active;
-            if (!rt) throw new InvalidOperationException("ReadPixels needs an active RenderTexture; the stand-in has no screen to read.");
             int sx = (int)Math.Round(source.x), sy = (int)Math.Round(source.y);
             int w = (int)Math.Round(source.width), h = (int)Math.Round(source.height);
             for (int y = 0; y < h; y++)
@@ -348,67 +236,36 @@ namespace UnityEngine
                 {
                     int fx = sx + x, fy = sy + y, tx = destX + x, ty = destY + y;
                     if (fx < 0 || fy < 0 || fx >= rt.width || fy >= rt.height || tx < 0 || ty < 0 || tx >= width || ty >= height) continue;
-                    pixels[ty * width + tx] = Stored(rt.pixels[fy * rt.width + fx]);
+                    pixels[ty * width + tx] = rt.pixels[fy * rt.width + fx];
                 }
         }
 
         /// <summary>There is nothing to upload; the pixels stay.</summary>
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
-
-        private Color32 Stored(Color32 c) => format == TextureFormat.RGB24 ? new Color32(c.r, c.g, c.b, 255) : c;
-
-        private static int Wrap(int i, int size, TextureWrapMode mode)
-        {
-            if (i >= 0 && i < size) return i;
-            switch (mode)
-            {
-                case TextureWrapMode.Repeat: return ((i % size) + size) % size;
-                case TextureWrapMode.Mirror:
-                    int m = ((i % (2 * size)) + 2 * size) % (2 * size);
-                    return m < size ? m : 2 * size - 1 - m;
-                case TextureWrapMode.MirrorOnce:
-                    int once = i < 0 ? -i - 1 : i;
-                    return Math.Min(once, size - 1);
-                default: return Math.Max(0, Math.Min(i, size - 1));
-            }
-        }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public class RenderTexture : Texture
     {
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-
         /// <summary>The render target that ReadPixels reads from; Graphics.Blit makes its destination active.</summary>
         public static RenderTexture active { get; set; }
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            Allocate(width, height);
-            this.depth = depth;
-            this.format = format;
-        }
+        /// <summary>The depth buffer is not kept.</summary>
+        public RenderTexture(int width, int height, int depth) => Allocate(width, height);
 
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
-            RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
-            => new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
+        /// <summary>The depth buffer, format and colour space are not kept.</summary>
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+            => new RenderTexture(width, height, depthBuffer) { name = "TempBuffer" };
 
         /// <summary>The stand-in keeps no pool: the texture is destroyed.</summary>
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp) DestroyImmediate(temp); }
+        public static void ReleaseTemporary(RenderTexture temp) => DestroyImmediate(temp);
     }
 
     public static class Graphics
     {
-        /// <summary>
-        /// Copies the source's pixels into dest, nearest-neighbour when the sizes differ, and leaves dest active as the
-        /// engine does. A null dest means the screen, which the stand-in does not have.
-        /// </summary>
+        /// <summary>Copies the source's pixels into dest, nearest-neighbour when the sizes differ, and leaves dest active as the engine does.</summary>
         public static void Blit(Texture source, RenderTexture dest)
         {
-            if (!source) throw new ArgumentNullException(nameof(source));
             RenderTexture.active = dest;
-            if (!dest) return;
             var p = new Color32[dest.width * dest.height];
             for (int y = 0; y < dest.height; y++)
             {
@@ -433,13 +290,7 @@ namespace UnityEngine
 
         private Sprite() { }
 
-        /// <summary>The rect must lie inside the texture.</summary>
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-        {
-            if (!texture) throw new ArgumentNullException(nameof(texture));
-            if (rect.x < 0 || rect.y < 0 || rect.width <= 0 || rect.height <= 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
-                throw new ArgumentException($"Sprite rect ({rect.x}, {rect.y}, {rect.width}, {rect.height}) does not fit the {texture.width}x{texture.height} texture.");
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
-        }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+            => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
     }
 }

@@ -10,25 +10,15 @@ namespace UnityEngine
 {
     public sealed class MeshFilter : Component
     {
-        private Mesh _mesh;
-
-        public Mesh sharedMesh { get => _mesh; set => _mesh = value; }
-        /// <summary>The same mesh as sharedMesh; the stand-in makes no per-object copy.</summary>
-        public Mesh mesh { get => _mesh; set => _mesh = value; }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
     {
-        private Material _material;
-
-        public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get => _material; set => _material = value; }
-        /// <summary>The same material as sharedMaterial; the stand-in makes no per-renderer copy.</summary>
-        public Material material { get => _material; set => _material = value; }
+        public Material sharedMaterial { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        /// <summary>With no cameras, an enabled renderer on an active object counts as seen.</summary>
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        /// <summary>With no cameras, a renderer on an active object counts as seen.</summary>
+        public bool isVisible => gameObject.activeInHierarchy;
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -42,7 +32,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
     }
 
@@ -52,14 +41,7 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
     }
 
-    public sealed class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        /// <summary>0 = x, 1 = y, 2 = z.</summary>
-        public int direction { get; set; } = 1;
-    }
+    public sealed class CapsuleCollider : Collider { }
 
     public struct ClothSkinningCoefficient
     {
@@ -90,12 +72,8 @@ namespace UnityEngine
         public float sleepThreshold { get; set; } = 0.1f;
         public float clothSolverFrequency { get; set; } = 120f;
 
-        /// <summary>Get hands a copy, set keeps a copy; null clears.</summary>
-        public CapsuleCollider[] capsuleColliders
-        {
-            get => (CapsuleCollider[])_capsules.Clone();
-            set => _capsules = value == null ? new CapsuleCollider[0] : (CapsuleCollider[])value.Clone();
-        }
+        /// <summary>Get hands a copy, set keeps a copy.</summary>
+        public CapsuleCollider[] capsuleColliders { get => (CapsuleCollider[])_capsules.Clone(); set => _capsules = (CapsuleCollider[])value.Clone(); }
 
         /// <summary>The skinned mesh's current vertices, in local space; empty when there is none.</summary>
         public Vector3[] vertices => Skinned() is Mesh m ? m.vertices : new Vector3[0];
@@ -110,7 +88,6 @@ namespace UnityEngine
             get => (ClothSkinningCoefficient[])Sized().Clone();
             set
             {
-                if (value == null) throw new ArgumentNullException(nameof(value));
                 int n = VertexCount();
                 if (value.Length != n) throw new ArgumentException($"Cloth.coefficients needs one entry per vertex: {value.Length} given for {n}.");
                 _coefficients = (ClothSkinningCoefficient[])value.Clone();
@@ -119,7 +96,7 @@ namespace UnityEngine
 
         private Mesh Skinned()
         {
-            SkinnedMeshRenderer smr = gameObject ? GetComponent<SkinnedMeshRenderer>() : null;
+            SkinnedMeshRenderer smr = GetComponent<SkinnedMeshRenderer>();
             return smr && smr.sharedMesh ? smr.sharedMesh : null;
         }
 
