@@ -270,7 +270,7 @@ namespace DalraLia.Procedural
                     // the first and last columns meet and the texture tiles across its width.
                     float x = (i + 0.5f) / texels, ang = x * 2f * M.PI;
                     // The seed lies in 0..996 and depends only on id.
-                    int seed = Math.Abs(id.GetHashCode() % 997);
+                    int seed = Math.Abs(id.GetStableHashCode() % 997);
                     // turbulence: angular domain must wrap, so the noise surface is the
                     // circle in (cos, sin, height) space rather than a 1-D ring sample
                     float n1 = Noise.Fbm(new V3(M.Cos(ang) * 0.55f, M.Sin(ang) * 0.55f, v * 4f), seed, 3, 2f, 0.5f) - 0.5f;
