@@ -14,20 +14,17 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID; this.Name = Name; this.Version = Version;
+            this.GUID = GUID; this.Name = Name;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
-
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -75,7 +72,7 @@ namespace BepInEx.Configuration
             if (slot?.Entry != null)
                 return slot.Entry as ConfigEntry<T>
                     ?? throw new InvalidOperationException($"[{section}] {key} is already bound as {slot.TypeName}.");
-            var entry = new ConfigEntry<T>(this, description, slot == null ? defaultValue : Parse(slot.Raw, defaultValue));
+            var entry = new ConfigEntry<T>(slot == null ? defaultValue : Parse(slot.Raw, defaultValue));
             bool added = slot == null;
             if (added)
             {
@@ -162,21 +159,9 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T>
     {
-        readonly ConfigFile _file;
-        T _value;
+        internal ConfigEntry(T value) { Value = value; }
 
-        internal ConfigEntry(ConfigFile file, string description, T value)
-        {
-            _file = file; Description = description; _value = value;
-        }
-
-        public string Description { get; }
-
-        public T Value
-        {
-            get => _value;
-            set { _value = value; _file.Save(); }
-        }
+        public T Value { get; }
     }
 }
 
@@ -189,7 +174,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void LogInfo(object data) => Write("Info", data);
-        public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         public void LogDebug(object data) => Write("Debug", data);
 

@@ -11,10 +11,8 @@ public class ZDO
     readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
 
     public void Set(string name, float value) => m_values[name] = value;
-    public void Set(string name, int value) => m_values[name] = value;
     public void Set(string name, bool value) => m_values[name] = value;
     public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name, out var v) && v is float f ? f : defaultValue;
-    public int GetInt(string name, int defaultValue = 0) => m_values.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out var v) && v is bool b ? b : defaultValue;
 }
 
@@ -54,7 +52,6 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
     }
 }
 
@@ -73,7 +70,6 @@ public class Piece : MonoBehaviour
 
     public class Requirement
     {
-        public ItemDrop m_resItem;
         public int m_amount = 1;
     }
 }

@@ -17,20 +17,13 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { NotEnforced }
+    public enum VersionStrictness { None }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforcement, VersionStrictness versionStrictness)
-        {
-            EnforceModOnClients = enforcement;
-            EnforceSameVersion = versionStrictness;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforcement, VersionStrictness versionStrictness) { }
     }
 }
 
@@ -38,7 +31,6 @@ namespace Jotunn.Configs
 {
     public class RequirementConfig
     {
-        public string Item;
         public int Amount = 1;
     }
 

@@ -65,7 +65,6 @@ namespace RenrerenCosmos.Procedural
 
         public Col this[int x, int y]
         {
-            get => _px[y * W + x];
             set => _px[y * W + x] = value;
         }
 
