@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -68,7 +67,7 @@ namespace Tests
             try
             {
                 Engine.Run(1.1f);
-                var handlers = (IDictionary)typeof(ZRoutedRpc).GetField("m_functions", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ZRoutedRpc.instance);
+                var handlers = World.Handlers();
                 handlers.Remove("DalraLia_Hello".GetStableHashCode());
                 var output = World.Client(port, Wait, Servers.Folder("client"));
                 Assert.Equal(15, World.Count(output));

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.IO;
 using System.Linq;
 using DalraLia;
@@ -72,7 +71,7 @@ namespace Tests
         [Fact]
         public void Shutdown_takes_the_pieces_off_the_hammer_and_unregisters_the_handshake()
         {
-            var handlers = (IDictionary)typeof(ZRoutedRpc).GetField("m_functions", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ZRoutedRpc.instance);
+            var handlers = World.Handlers();
             var names = new[] { "DalraLia_Ping", "DalraLia_Pong", "DalraLia_Hello", "DalraLia_Pieces" }.Select(n => n.GetStableHashCode()).ToArray();
             Assert.All(names, h => Assert.True(handlers.Contains(h)));
 

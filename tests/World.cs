@@ -79,6 +79,10 @@ namespace Tests
             Host.StartSession(server, "127.0.0.1", port, false);
         }
 
+        /// <summary>The routed calls' handlers of this session, keyed by the stable hash of their names.</summary>
+        public static System.Collections.IDictionary Handlers()
+            => (System.Collections.IDictionary)typeof(ZRoutedRpc).GetField("m_functions", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ZRoutedRpc.instance);
+
         public static int FreePort()
         {
             var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);

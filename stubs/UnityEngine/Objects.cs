@@ -133,11 +133,9 @@ namespace UnityEngine
         /// <summary>Every live object of the type: scene objects, prefabs and assets alike.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
-            Live.RemoveAll(o => o.destroyed);
-            return Live.OfType<T>().ToArray();
+            Object.Live.RemoveAll(o => o.destroyed);
+            return Object.Live.OfType<T>().ToArray();
         }
-
-        static List<Object> Live => Object.Live;
     }
 
     public sealed class GameObject : Object
