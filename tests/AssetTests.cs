@@ -63,6 +63,9 @@ namespace Tests
                     Assert.Equal(expected.Select(c => (Color)c), Texture(f).GetPixels());
                     Assert.Null(f.Icon);
                 }
+                var textures = CurtainAssets.Fabrics.Select(f => Texture(f).GetPixels()).ToArray();
+                Assert.All(textures, t => Assert.True(t.Distinct().Count() > 1));
+                Assert.Equal(textures.Length, textures.Select(t => string.Join(",", t.Select(c => (c.r, c.g, c.b, c.a)))).Distinct().Count());
             }
             finally { Rebuild(headless: false); }
         }
@@ -72,7 +75,7 @@ namespace Tests
         {
             var all = DrapeConcepts.All(48, 36);
             Assert.Equal(14, all.Select(a => a.name).Distinct().Count());
-            Assert.All(all, a => Assert.True(a.img.ToRgba().Distinct().Count() > 1, a.name));
+            Assert.Equal(14, all.Select(a => string.Join(",", a.img.ToRgba().Select(p => (p.R, p.G, p.B, p.A)))).Distinct().Count());
             Assert.Equal((768, 576), (all.Single(a => a.name == "lace_swatch_web").img.W, all.Single(a => a.name == "lace_swatch_web").img.H));
         }
 

@@ -35,7 +35,9 @@ namespace Tests
             Engine.Run(0.5f);
             Assert.True(layer.TieL.gameObject.activeSelf && layer.TieR.gameObject.activeSelf);
             Assert.InRange(layer.TieL.localScale.x, 0.61f, 0.99f);
-            Engine.Run(0.6f + 1f / 30f);
+            Engine.Run(0.6f - 1f / 30f);
+            Assert.InRange(layer.TieL.localScale.x, 0.61f, 0.999f);
+            Engine.Run(2f / 30f);
             Assert.Equal(1f, layer.TieL.localScale.x, 5);
             var tied = Pose(layer);
             Assert.NotEqual(open, tied);
@@ -116,7 +118,6 @@ namespace Tests
         public void A_size_written_by_another_peer_is_picked_up_within_half_a_second()
         {
             var curtain = World.Place("renreren_curtain_blue_satin_2x2");
-            Engine.Run(0.5f);
             curtain.GetComponent<ZNetView>().GetZDO().Set("renreren_curtain_w", 3f);
             Engine.Run(0.5f + 1f / 30f);
             Near(new Vector3(3.3f, 1f, 1f), curtain.transform.Find("Rod").localScale);

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using DalraLia;
 using UnityEngine;
 using Xunit;
@@ -13,6 +12,8 @@ namespace Tests
     public sealed class Servers : IDisposable
     {
         public readonly int WithPlugin = World.FreePort(), WithoutPlugin = World.FreePort();
+        /// <summary>What the server with the plug-in printed until it listened.</summary>
+        public readonly string Started = "";
         readonly Process[] _servers;
 
         public Servers()
@@ -20,7 +21,9 @@ namespace Tests
             _servers = new[] { World.Start("--server --port " + WithPlugin, Folder("server")), World.Start("--server --no-plugin --port " + WithoutPlugin, Folder("bare")) };
             foreach (var server in _servers)
             {
-                while (!(server.StandardOutput.ReadLine() ?? "Dedicated server listening").StartsWith("Dedicated server listening")) { }
+                string line;
+                while (!(line = server.StandardOutput.ReadLine() ?? "Dedicated server listening").StartsWith("Dedicated server listening"))
+                    if (server == _servers[0]) Started += line + "\n";
                 _ = server.StandardOutput.ReadToEndAsync();
             }
         }
@@ -34,7 +37,7 @@ namespace Tests
     }
 
     [Collection("Engine")]
-    public class HandshakeTests : IClassFixture<Servers>
+    public class HandshakeTests
     {
         const string Wait = "wait 7\npieces";
         readonly Servers _servers;
@@ -80,14 +83,11 @@ namespace Tests
         [Fact]
         public void Leaving_a_session_clears_the_servers_answer()
         {
-            World.NewSession(false, _servers.WithPlugin);
+            World.Join(_servers.WithPlugin);
             try
             {
-                var clock = Stopwatch.StartNew();
-                while (!ServerHandshake.ServerHasMod && clock.Elapsed < TimeSpan.FromSeconds(30)) { Engine.RunFrame(); Thread.Sleep(33); }
-                Engine.Run(1.1f);
                 Assert.True(ServerHandshake.Allows("renreren_curtain_red_satin_2x2", false));
-                Assert.All(World.Player.GetBuildPieces(), p => Assert.True(p.m_enabled));
+                Assert.Equal(36, World.Count(World.Output(() => World.Host.Execute("pieces"))));
 
                 UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
                 Engine.Run(1.1f);

@@ -10,6 +10,10 @@ namespace Tests
     [Collection("Engine")]
     public class PluginTests
     {
+        readonly Servers _servers;
+
+        public PluginTests(Servers servers) { _servers = servers; }
+
         static GameObject[] CurtainsTab()
         {
             var hammer = PieceManager.Instance.GetPieceTable("Hammer");
@@ -26,6 +30,7 @@ namespace Tests
 
             var log = World.Output(() => World.WithSetting("WiderKey = RightBracket", "WiderKey = Equals", () => Assert.Equal(KeyCode.Equals, CurtainsConfig.Wider)));
             Assert.Contains("[Info   :DalraLia] DalraLia 0.2.1 loaded.", log);
+            Assert.Contains("[Info   :DalraLia] DalraLia 0.2.1 loaded (headless server).", _servers.Started);
             Assert.Equal(KeyCode.RightBracket, CurtainsConfig.Wider);
         }
 
@@ -69,22 +74,30 @@ namespace Tests
         }
 
         [Fact]
-        public void Shutdown_takes_the_pieces_off_the_hammer_and_unregisters_the_handshake()
+        public void Shutdown_takes_the_pieces_off_the_hammer_and_unregisters_the_handshake_and_the_servers_answer()
         {
-            var handlers = World.Handlers();
-            var names = new[] { "DalraLia_Ping", "DalraLia_Pong", "DalraLia_Hello", "DalraLia_Pieces" }.Select(n => n.GetStableHashCode()).ToArray();
-            Assert.All(names, h => Assert.True(handlers.Contains(h)));
+            World.Join(_servers.WithPlugin);
+            try
+            {
+                var handlers = World.Handlers();
+                var names = new[] { "DalraLia_Ping", "DalraLia_Pong", "DalraLia_Hello", "DalraLia_Pieces" }.Select(n => n.GetStableHashCode()).ToArray();
+                Assert.All(names, h => Assert.True(handlers.Contains(h)));
+                Assert.True(ServerHandshake.ServerHasMod);
 
-            UnityEngine.Object.DestroyImmediate(World.Host.Manager);
-            Assert.Empty(CurtainsTab());
-            Assert.All(names, h => Assert.False(handlers.Contains(h)));
-            World.Host.LoadPlugin();
-            Engine.Run(1.1f);
+                UnityEngine.Object.DestroyImmediate(World.Host.Manager);
+                Assert.Empty(CurtainsTab());
+                Assert.All(names, h => Assert.False(handlers.Contains(h)));
+                Assert.False(ServerHandshake.ServerHasMod);
+                Assert.False(ServerHandshake.Allows("renreren_curtain_black_satin_2x2", true));
+                World.Host.LoadPlugin();
+            }
+            finally { World.NewSession(true); Engine.Run(1.1f); }
         }
 
         [Fact]
         public void The_perf_report_logs_our_cost_and_the_cloth_layers_when_enabled()
         {
+            foreach (var other in UnityEngine.Object.FindObjectsByType<CurtainControl>(FindObjectsSortMode.None)) UnityEngine.Object.DestroyImmediate(other.gameObject);
             World.Place("renreren_curtain_black_over_sheer_2x2");
             CurtainPerf.Enabled = true;
             try
@@ -92,7 +105,7 @@ namespace Tests
                 var log = World.Output(() => Engine.Run(10.1f));
                 var lines = log.Split('\n').Where(l => l.Contains("Curtains perf (10 s): our code")).ToArray();
                 Assert.Equal(2, lines.Length);
-                Assert.Matches(@"\d+ cloth layers, \d+ simulating \(\d+ cloth verts\) \| game frame 33\.3 ms \(30 fps\)", lines[1]);
+                Assert.Matches(@" 2 cloth layers, 2 simulating \([1-9]\d* cloth verts\) \| game frame 33\.3 ms \(30 fps\)", lines[1]);
             }
             finally { CurtainPerf.Enabled = false; }
         }

@@ -12,9 +12,9 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The engine stand-in is global state: every test runs in this one collection.</summary>
+    /// <summary>The engine stand-in is global state: every test runs in this one collection, beside the same servers.</summary>
     [CollectionDefinition("Engine")]
-    public class EngineCollection { }
+    public class EngineCollection : ICollectionFixture<Servers> { }
 
     /// <summary>One single-player world, started as the start starts it, shared by the tests.</summary>
     static class World
@@ -114,6 +114,15 @@ namespace Tests
             while (!client.HasExited && clock.Elapsed < TimeSpan.FromSeconds(90)) { Engine.RunFrame(); Thread.Sleep(33); }
             if (!client.HasExited) client.Kill();
             return output.Result;
+        }
+
+        /// <summary>Leaves the session and joins the server, running frames until it has confirmed the plug-in.</summary>
+        public static void Join(int port)
+        {
+            NewSession(false, port);
+            var clock = Stopwatch.StartNew();
+            while (!ServerHandshake.ServerHasMod && clock.Elapsed < TimeSpan.FromSeconds(30)) { Engine.RunFrame(); Thread.Sleep(33); }
+            Engine.Run(1.1f);
         }
 
         public static int Count(string output) => int.Parse(output.Split('\n').Single(l => l.EndsWith("Curtains pieces to build")).Split(' ')[0]);

@@ -118,11 +118,10 @@ namespace Jotunn.Managers
 
         PieceManager() => ObjectDB.Awoken += () => m_pieces.ForEach(AddToGame);
 
-        /// <summary>Puts the piece into the prefab scene and its table and category as soon as the object database is up.</summary>
+        /// <summary>Puts the piece into the prefab scene and its table and category when the object database wakes.</summary>
         public void AddPiece(CustomPiece customPiece)
         {
             m_pieces.Add(customPiece);
-            if (ObjectDB.instance) AddToGame(customPiece);
         }
 
         void AddToGame(CustomPiece piece)

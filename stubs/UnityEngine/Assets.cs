@@ -124,12 +124,10 @@ namespace UnityEngine
         private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         private readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
-        private readonly Dictionary<string, Vector2> _scales = new Dictionary<string, Vector2>();
-        private readonly Dictionary<string, Vector2> _offsets = new Dictionary<string, Vector2>();
 
         public Material(Shader shader) => this.shader = shader;
 
-        /// <summary>A copy of everything: shader, name, keywords, every property and the GI flags.</summary>
+        /// <summary>A copy of the shader, name, keywords, every kept property and the GI flags.</summary>
         public Material(Material source)
         {
             shader = source.shader;
@@ -138,8 +136,6 @@ namespace UnityEngine
             _floats = new Dictionary<string, float>(source._floats);
             _colors = new Dictionary<string, Color>(source._colors);
             _textures = new Dictionary<string, Texture>(source._textures);
-            _scales = new Dictionary<string, Vector2>(source._scales);
-            _offsets = new Dictionary<string, Vector2>(source._offsets);
             globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
@@ -162,10 +158,9 @@ namespace UnityEngine
         /// <summary>Null clears the slot.</summary>
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) && t ? t : null;
-        public void SetTextureScale(string name, Vector2 value) => _scales[name] = value;
-        public Vector2 GetTextureScale(string name) => _scales.TryGetValue(name, out Vector2 v) ? v : Vector2.one;
-        public void SetTextureOffset(string name, Vector2 value) => _offsets[name] = value;
-        public Vector2 GetTextureOffset(string name) => _offsets.TryGetValue(name, out Vector2 v) ? v : Vector2.zero;
+        /// <summary>Tiling only matters when drawing, which this stand-in does not do.</summary>
+        public void SetTextureScale(string name, Vector2 value) { }
+        public void SetTextureOffset(string name, Vector2 value) { }
     }
 
     public enum FilterMode { Point, Bilinear }

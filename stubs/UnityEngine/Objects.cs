@@ -33,7 +33,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         /// <summary>Destroys the object at the end of the current frame.</summary>
         public static void Destroy(Object obj) { if (obj) Engine.PendingDestroy.Add(obj); }
