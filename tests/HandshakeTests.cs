@@ -69,7 +69,6 @@ namespace Tests
             World.NewSession(true, port);
             try
             {
-                Engine.Run(1.1f);
                 var handlers = World.Handlers();
                 handlers.Remove("DalraLia_Hello".GetStableHashCode());
                 var output = World.Client(port, Wait, Servers.Folder("client"));
@@ -77,7 +76,7 @@ namespace Tests
                 Assert.Contains("Curtains: 15 of 36 pieces enabled - the server runs an older DalraLia", output);
                 Assert.All(output.Split('\n').Where(l => l.StartsWith("renreren_")), l => Assert.Matches("_(black_satin|white_satin|white_sheer|black_over_sheer|voile)_", l));
             }
-            finally { World.NewSession(true); Engine.Run(1.1f); }
+            finally { World.NewSession(true); }
         }
 
         [Fact]
@@ -95,7 +94,7 @@ namespace Tests
                 Assert.False(ServerHandshake.Allows("renreren_curtain_black_satin_2x2", true));
                 Assert.Empty(World.Player.GetBuildPieces());
             }
-            finally { World.NewSession(true); Engine.Run(1.1f); }
+            finally { World.NewSession(true); }
         }
     }
 }

@@ -91,7 +91,7 @@ namespace Tests
                 Assert.False(ServerHandshake.Allows("renreren_curtain_black_satin_2x2", true));
                 World.Host.LoadPlugin();
             }
-            finally { World.NewSession(true); Engine.Run(1.1f); }
+            finally { World.NewSession(true); }
         }
 
         [Fact]

@@ -71,12 +71,13 @@ namespace Tests
             return writer.ToString();
         }
 
-        /// <summary>Leaves the session and starts another, the player staying.</summary>
+        /// <summary>Leaves the session and starts another, the player staying, and runs frames for a second in it.</summary>
         public static void NewSession(bool server, int port = 0)
         {
             if (ZNet.instance) UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
             Engine.Run(1.1f);
             Host.StartSession(server, "127.0.0.1", port, false);
+            Engine.Run(1.1f);
         }
 
         /// <summary>The routed calls' handlers of this session, keyed by the stable hash of their names.</summary>
@@ -110,8 +111,7 @@ namespace Tests
             client.StandardInput.Write(commands + "\nquit\n");
             client.StandardInput.Close();
             var output = client.StandardOutput.ReadToEndAsync();
-            var clock = Stopwatch.StartNew();
-            while (!client.HasExited && clock.Elapsed < TimeSpan.FromSeconds(90)) { Engine.RunFrame(); Thread.Sleep(33); }
+            RunUntil(() => client.HasExited, 90);
             if (!client.HasExited) client.Kill();
             return output.Result;
         }
@@ -120,9 +120,15 @@ namespace Tests
         public static void Join(int port)
         {
             NewSession(false, port);
-            var clock = Stopwatch.StartNew();
-            while (!ServerHandshake.ServerHasMod && clock.Elapsed < TimeSpan.FromSeconds(30)) { Engine.RunFrame(); Thread.Sleep(33); }
+            RunUntil(() => ServerHandshake.ServerHasMod, 30);
             Engine.Run(1.1f);
+        }
+
+        /// <summary>Runs frames in real time, about 30 a second, until done or the timeout.</summary>
+        static void RunUntil(Func<bool> done, int seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(seconds)) { Engine.RunFrame(); Thread.Sleep(33); }
         }
 
         public static int Count(string output) => int.Parse(output.Split('\n').Single(l => l.EndsWith("Curtains pieces to build")).Split(' ')[0]);
