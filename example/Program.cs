@@ -147,8 +147,9 @@ namespace Example
             if (cloth) line.Append($" simulating={cloth.Simulating}");
             if (mesh)
             {
-                var b = new Bounds(mesh.vertices[0], Vector3.zero);
-                foreach (var v in mesh.vertices) b.Encapsulate(v);
+                var vertices = mesh.vertices;
+                var b = new Bounds(vertices[0], Vector3.zero);
+                foreach (var v in vertices) b.Encapsulate(v);
                 line.Append($" vertices={b.min}..{b.max}");
             }
             Print(line.ToString());
