@@ -63,7 +63,9 @@ namespace DalraLia
                 if (f.Material) continue;
                 Texture2D tex = PixelTexture(f);
                 Material tpl = f.Sheer ? (_alphaTpl ? _alphaTpl : heavyTpl) : (sailTpl ? sailTpl : _opaqueTpl);
-                f.Material = new Material(tpl) { name = "renreren_curtain_" + f.Id };
+                // Without a template, a plain Standard material is used, as in Make.
+                f.Material = tpl ? new Material(tpl) : new Material(Shader.Find("Standard"));
+                f.Material.name = "renreren_curtain_" + f.Id;
                 // White leaves the texture's own colours untinted by the template's colour.
                 f.Material.color = Color.white;
                 SetTex(f.Material, "_MainTex", tex);
@@ -141,7 +143,8 @@ namespace DalraLia
             // is tried again on the next call.
             if (_sail != null) return true;
             Texture2D sail = ReadableCopy("sail_white"), weave = ReadableCopy("jutecarpet_d");
-            if (!sail || !weave) return false;
+            // A copy made while the other texture is missing is destroyed too, so a retry leaks none.
+            if (!sail || !weave) { if (sail) UnityEngine.Object.Destroy(sail); if (weave) UnityEngine.Object.Destroy(weave); return false; }
             _sail = sail.GetPixels(); _sailW = sail.width; _sailH = sail.height;
             _weave = weave.GetPixels(); _weaveW = weave.width; _weaveH = weave.height;
             // Mean greyscale values let Lum results be divided down to an average of about 1. Look
@@ -200,17 +203,17 @@ namespace DalraLia
                     if (f.Lace > 0)
                     {
                         float lc = CP.DrapeRender.Lace(f.Lace, i, j);
-                        tex = f.Color * Mathf.Lerp(1f, look, 1.30f); alpha = CP.DrapeRender.LaceAlpha(lc);
+                        tex = f.Color * Mathf.LerpUnclamped(1f, look, 1.30f); alpha = CP.DrapeRender.LaceAlpha(lc);
                         // Lace writes its own pixel and skips the shared write at the end of the
                         // loop.
                         pix[j * cols + i] = new Color32((byte)(Mathf.Clamp01(tex.r) * 255), (byte)(Mathf.Clamp01(tex.g) * 255), (byte)(Mathf.Clamp01(tex.b) * 255), (byte)(alpha * 255));
                         continue;
                     }
-                    else if (f.Dyed) tex = f.Color * Mathf.Lerp(1f, look, 1.25f);
+                    else if (f.Dyed) tex = f.Color * Mathf.LerpUnclamped(1f, look, 1.25f);
                     else switch (id)
                         {
-                            case "black_satin": case "black_over_sheer": tex = new Color(0.085f, 0.080f, 0.100f) * Mathf.Lerp(1f, look, 1.4f); break;
-                            case "white_satin": tex = new Color(0.86f, 0.83f, 0.77f) * Mathf.Lerp(1f, look, 1.10f); break;
+                            case "black_satin": case "black_over_sheer": tex = new Color(0.085f, 0.080f, 0.100f) * Mathf.LerpUnclamped(1f, look, 1.4f); break;
+                            case "white_satin": tex = new Color(0.86f, 0.83f, 0.77f) * Mathf.LerpUnclamped(1f, look, 1.10f); break;
                             default:
                                 tex = new Color(0.95f, 0.93f, 0.89f) * Mathf.Lerp(1f, look, 0.6f);
                                 // Sheer alpha stays within 0.28..0.72. Example: look = 1 gives

@@ -48,6 +48,20 @@ namespace Tests
             Assert.Equal(new Color(0.13f, 0.12f, 0.11f), CurtainAssets.IronMat.color);
             Assert.Same(Texture2D.whiteTexture, CurtainAssets.BrassMat.GetTexture("_MainTex"));
             Assert.All(new[] { CurtainAssets.Rod, CurtainAssets.Finial, CurtainAssets.Band, CurtainAssets.Loop, CurtainAssets.Tail }, m => Assert.True(m.vertices.Length > 0));
+
+            // Without the game's templates (a "renreren_" name is never taken as one), every material is a plain Standard one.
+            var templates = Resources.FindObjectsOfTypeAll<Material>().Where(m => !m.name.StartsWith("renreren_")).ToArray();
+            foreach (var m in templates) m.name = "renreren_" + m.name;
+            try
+            {
+                Rebuild(headless: false);
+                Assert.All(CurtainAssets.Fabrics, f => Assert.Equal(("renreren_curtain_" + f.Id, "Standard"), (f.Material.name, f.Material.shader.name)));
+            }
+            finally
+            {
+                foreach (var m in templates) m.name = m.name.Substring("renreren_".Length);
+                Rebuild(headless: false);
+            }
         }
 
         [Fact]
