@@ -42,7 +42,7 @@ namespace DalraLia.Procedural
                     // sizes itself from the span there.
                     bg = Rod(bg, x, y);
                     // interior of the room darkens toward its near edges
-                    float core = 1f - 0.35f * M.Pow(((x / 4f - 0.5f) * (x / 4f - 0.5f) + (y / 3f - 0.5f) * (y / 3f - 0.5f)) * 2.2f, 1.2f);
+                    float core = 1f - 0.35f * M.Pow(((x / WX - 0.5f) * (x / WX - 0.5f) + (y / WY - 0.5f) * (y / WY - 0.5f)) * 2.2f, 1.2f);
                     // Vignette: core is 1 at the centre (2, 1.5). At a corner the term is 1.1^1.2,
                     // about 1.12, so core drops to about 0.61.
                     bg = bg * core;
@@ -294,10 +294,10 @@ namespace DalraLia.Procedural
                             a = 0.44f + n1 * 0.12f + (grid ? 0.14f : 0f);
                             if (id == "voile")
                             {
-                                float tile = Embroidery(x * 1f, v, 61);    // same designed tile as the embroidered panels
+                                float tile = Embroidery(x * EmbroideryTile, v, 61);    // same designed tile as the embroidered panels
                                 if (tile > 0.35f) { c = Col.Hex("FFFFFF") * (tile > 0.8f ? 1f : 0.88f); a = 1f; }
                                 // scalloped cut at the panel foot
-                                float hemH = 0.985f - 0.012f * Math.Abs(M.Sin(x * 1f * 31.4f));
+                                float hemH = 0.985f - 0.012f * Math.Abs(M.Sin(x * EmbroideryTile * 31.4f));
                                 if (v > hemH) a = 0;
                             }
                             break;
@@ -328,7 +328,7 @@ namespace DalraLia.Procedural
             if (ty < 0) return 0f;
             // Rosette tiles are 32 texels, half a metre at the lace resolution. Its scallops
             // repeat every FloralHem texels instead.
-            const int W = TexelsPerMeter;
+            const int W = LaceTexelsPerMeter / 2;
             const int hem = 12;       // header band atop the pattern
             if (ty < hem)
             {
@@ -782,7 +782,7 @@ namespace DalraLia.Procedural
             float glow = (float)Math.Exp(-M.Sqrt(dx2 * dx2 + dy2 * dy2) * 3f) * 0.35f;
             Col glowCol = room.Night ? Col.Hex("3A4C7A") : Col.Hex("FFE9C4");
             // The side gain runs from 1.15 at x 0 down to 0.8 at x 4.
-            return (wp + glowCol * glow) * (0.8f + 0.35f * M.Smooth(4f, 0f, x));
+            return (wp + glowCol * glow) * (0.8f + 0.35f * M.Smooth(WX, 0f, x));
         }
 
         static Col Rod(Col c, float x, float y)
@@ -799,7 +799,7 @@ namespace DalraLia.Procedural
             foreach (float fx in new[] { 0.16f, WX - 0.16f })
             {
                 float rr = M.Sqrt((x - fx) * (x - fx) + (y - 2.755f) * (y - 2.755f));
-                if (rr < 0.05f) { float b = M.Sqrt(1 - rr / 0.05f * (rr / 0.05f)); return Col.Hex("8C6A3A") * (0.35f + 0.7f * b) + new Col(1, WinY0, 0.8f) * (float)Math.Pow(b, 12) * 0.8f; }
+                if (rr < 0.05f) { float b = M.Sqrt(1 - rr / 0.05f * (rr / 0.05f)); return Col.Hex("8C6A3A") * (0.35f + 0.7f * b) + new Col(1, 0.95f, 0.8f) * (float)Math.Pow(b, 12) * 0.8f; }
             }
             return c;
         }
