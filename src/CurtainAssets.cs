@@ -247,8 +247,8 @@ namespace DalraLia
                 {
                     // This assumes 32 px per metre both ways, the non-lace density that voile gets
                     // from PixelTexture.
-                    float u = (x + (sx + 0.5f) / 4f) / 32f;
-                    float vIso = 1f - (y + (sy + 0.5f) / 4f) / 32f / EmbroideryRefDrop;
+                    float u = (x + (sx + 0.5f) / 4f) / CP.DrapeRender.TexelsPerMeter;
+                    float vIso = 1f - (y + (sy + 0.5f) / 4f) / CP.DrapeRender.TexelsPerMeter / EmbroideryRefDrop;
                     m = Mathf.Max(m, CP.DrapeRender.Embroidery(u, vIso, 61));
                 }
             return m;
@@ -266,14 +266,14 @@ namespace DalraLia
             string id = f.Id;
             // lace at 64 px/m: a 2 m drop is 128 px wide, enough for the 12 px rosette to land near a pixel
             // centre instead of on a corner gap
-            int pm = f.Lace > 0 ? 64 : 32;
+            int pm = f.Lace > 0 ? CP.DrapeRender.LaceTexelsPerMeter : CP.DrapeRender.TexelsPerMeter;
             int rows = Headless ? 8 : (int)(TextureDropMeters * pm);
             Color32[] tex; int cols;
             // Headless runs have no graphics device to read the vanilla textures back, so they
             // take the analytic path. So does a failed vanilla load.
             if (!Headless && LoadVanillaFabric())
             {
-                cols = pm * 4;
+                cols = (int)(FabricTileMeters * pm);
                 tex = VanillaFabric(f, cols, rows, pm);
             }
             else

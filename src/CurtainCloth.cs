@@ -231,7 +231,7 @@ public sealed class CurtainCloth : MonoBehaviour, IBoothPrepare
                     // Row j = 0 is the top edge (v = 0). v grows downward.
                     int idx = panel * per + j * (_segU + 1) + i;
                     _shape[idx] = DrapeRender.FoldShape(folds, Seed + panel, u, v);
-                    uvs[idx] = new Vector2(u * panelW / 4f, Height * (1f - v) / 40f);
+                    uvs[idx] = new Vector2(u * panelW / CurtainAssets.FabricTileMeters, Height * (1f - v) / CurtainAssets.TextureDropMeters);
                 }
             }
             for (int j = 0; j < _segV; j++)
