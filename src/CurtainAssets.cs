@@ -182,10 +182,10 @@ namespace DalraLia
                 float vIso = 1f - v / EmbroideryRefDrop;          // 0 at a 2.2 m length, 1 at the top
                 for (int i = 0; i < cols; i++)
                 {
-                    float skm = (i + 0.5f) / tpm;
+                    float xm = (i + 0.5f) / tpm;
                     // With cols = pm * 4, u runs from 0 to just under 1 across the texture width.
                     // Example at 32 px/m: 128 columns, and the last one sits at u ≈ 0.996.
-                    float u = skm / FabricTileMeters;
+                    float u = xm / FabricTileMeters;
                     float a = u * 2f * Mathf.PI;
                     // Both noises are sampled on a circle in u (angle a), so their values at u = 0
                     // and u = 1 match. This lets the repeating horizontal wrap tile seamlessly.
@@ -197,7 +197,7 @@ namespace DalraLia
                     float m = Lum(_sail, _sailW, _sailH, fold + nx, v / 2.5f + mh, 0.18f) / _sailMean;
                     // The weave is normalised by its mean and limited to ±12 %, so a dark or
                     // bright spot in it cannot dominate.
-                    float wv = Mathf.Clamp(Lum(_weave, _weaveW, _weaveH, skm * 2, v * 2, 0f) / _weaveMean, 0.88f, 1.12f);
+                    float wv = Mathf.Clamp(Lum(_weave, _weaveW, _weaveH, xm * 2, v * 2, 0f) / _weaveMean, 0.88f, 1.12f);
                     float look = Mathf.Lerp(m, m * wv, 0.15f);
                     Color tex; float alpha = 1f;
                     if (f.Lace > 0)
@@ -226,9 +226,9 @@ namespace DalraLia
                                     float embr = vIso > 0f ? PixelEmbroidery(i, j, cols) : 0f;
                                     if (embr > 0.35f) { tex = new Color(1f, 1f, 0.98f) * (embr > 0.8f ? 1f : 0.9f); alpha = 0.95f; }
                                     // Cut hem: pixels become fully transparent below 0.033 to
-                                    // 0.059 m of v. |sin(skm * 31.4)| repeats about every 0.1 m of
+                                    // 0.059 m of v. |sin(xm * 31.4)| repeats about every 0.1 m of
                                     // width, which scallops the edge.
-                                    if (v < 0.033f + 0.026f * Mathf.Abs(Mathf.Sin(skm * 31.4f))) alpha = 0;
+                                    if (v < 0.033f + 0.026f * Mathf.Abs(Mathf.Sin(xm * 31.4f))) alpha = 0;
                                 }
                                 break;
                         }
