@@ -111,9 +111,9 @@ namespace DalraLia
 			// Rounding comes after the step is added, so 2.2 + 0.25 = 2.45 snaps to 2.5.
 			var h = Mathf.Clamp(Mathf.Round((Height + dh) * 4f) / 4f, 0.5f, 40f);
 			if (!_nview.IsOwner()) _nview.ClaimOwnership();
-			var host = _nview.GetZDO();
-			host.Set(WidthKey, w);
-			host.Set(HeightKey, h);
+			var zdo = _nview.GetZDO();
+			zdo.Set(WidthKey, w);
+			zdo.Set(HeightKey, h);
 			// Applies now instead of waiting up to 0.5 s for the next poll.
 			ApplySize(false);
 			message = string.Format("{0}: {1:0.##} m wide × {2:0.##} m tall", DisplayName, w, h);

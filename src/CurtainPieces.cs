@@ -23,12 +23,12 @@ namespace DalraLia
         public const string Category = "Curtains";
 
         /// <summary>
-        /// The desc text ends each prefab name, as in "renreren_curtain_voile_2x2". Changing it or
+        /// The suffix ends each prefab name, as in "renreren_curtain_voile_2x2". Changing it or
         /// a fabric Id renames the piece, and the handshake matches pieces by the stable hash of
         /// that name. Name prefixes keep their trailing space so "Tall " joins the fabric name
         /// directly.
         /// </summary>
-        private static readonly (float w, float h, string name, string desc)[] Sizes =
+        private static readonly (float w, float h, string prefix, string suffix)[] Sizes =
         {
             (2f, 2.2f, "",        "2x2"),
             (2f, 3.2f, "Tall ",   "2x3"),
@@ -52,8 +52,8 @@ namespace DalraLia
                 foreach (var f in CurtainAssets.Fabrics)
                     list.Add(new CurtainDef
                     {
-                        Prefab = "renreren_curtain_" + f.Id + "_" + s.desc,
-                        Name = s.name + f.Name,
+                        Prefab = "renreren_curtain_" + f.Id + "_" + s.suffix,
+                        Name = s.prefix + f.Name,
                         Description = $"{f.Description} {s.w:0} m wide, {s.h:0.#} m drop. Press E to tie back or let down. Place on the floor; snaps to wall edges.",
                         Fabric = f,
                         Width = s.w,
