@@ -260,7 +260,7 @@ namespace DalraLia
             _registered = true;
             // The key is cleared so the next UpdateGate applies enabled flags to the new pieces.
             _lastGateKey = int.MinValue;
-            log.LogInfo($"Curtains: {Registered.Count} pieces on the hammer ({Category} tab). Collider layer {LayerMask.LayerToName(layer)} trigger={false}.");
+            log.LogInfo($"Curtains: {Registered.Count} pieces on the hammer ({Category} tab). Collider layer {LayerMask.LayerToName(layer)} trigger=False.");
         }
 
         // Four snap points: both bottom corners and both rail ends. Dropped again if the "snappoint" tag is missing.
