@@ -1,7 +1,3 @@
-using RenrerenCosmos;
-using RenrerenCosmos.Procedural;
-using DalraLia.Procedural;
-
 namespace DalraLia
 {
 	/// <summary>

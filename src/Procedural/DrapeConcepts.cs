@@ -1,5 +1,4 @@
 using RenrerenCosmos.Procedural;
-using DalraLia.Procedural;
 
 namespace DalraLia.Procedural
 {
